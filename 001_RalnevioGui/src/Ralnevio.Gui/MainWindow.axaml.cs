@@ -7,7 +7,7 @@ using Avalonia.Threading;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Ralnevio.Core.Gui;
+using Ralnevio;
 
 namespace Ralnevio.Gui
 {
