@@ -13,7 +13,6 @@ namespace Ralnevio
         private int _headerPosition;
         private int _fileIndex = -1;
         private FileStream _currentFileStream;
-        private long _position;
 
         public SolidStream(List<string> absolutePaths, List<FileEntry> index)
         {
@@ -36,22 +35,20 @@ namespace Ralnevio
             BitConverter.TryWriteBytes(_header, _header.Length - 4);
         }
 
-        public SolidStream(string path) : this(new List<string>(), new List<FileEntry>(), Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)))
-        {
-        }
-
-        private SolidStream(List<string> absolutePaths, List<FileEntry> index, string path) : this(absolutePaths, Collect(absolutePaths, index, path))
+        public SolidStream(string path) : this(Collect(Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)), out List<FileEntry> index), index)
         {
         }
 
         // A file is one entry named by its file name; a folder gives every file below it, relative to the folder's parent
-        private static List<FileEntry> Collect(List<string> absolutePaths, List<FileEntry> index, string path)
+        private static List<string> Collect(string path, out List<FileEntry> index)
         {
+            var absolutePaths = new List<string>();
+            index = new List<FileEntry>();
             if (File.Exists(path))
             {
                 absolutePaths.Add(path);
                 index.Add(new FileEntry { RelativePath = Path.GetFileName(path), Size = new FileInfo(path).Length });
-                return index;
+                return absolutePaths;
             }
             var options = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true };
             foreach (string file in Directory.GetFiles(path, "*", options))
@@ -60,7 +57,7 @@ namespace Ralnevio
                 string relativePath = Path.GetRelativePath(Path.GetDirectoryName(path), file).Replace('\\', '/');
                 index.Add(new FileEntry { RelativePath = relativePath, Size = new FileInfo(file).Length });
             }
-            return index;
+            return absolutePaths;
         }
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -86,7 +83,6 @@ namespace Ralnevio
                 }
                 total += read;
             }
-            _position += total;
             return total;
         }
 
@@ -100,7 +96,7 @@ namespace Ralnevio
         public override bool CanSeek => false;
         public override bool CanWrite => false;
         public override long Length => throw new NotSupportedException();
-        public override long Position { get => _position; set => throw new NotSupportedException(); }
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public override void Flush() { }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();

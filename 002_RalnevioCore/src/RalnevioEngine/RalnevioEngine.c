@@ -28,7 +28,7 @@ int compress_chunk(const char* input, int input_size, char* output, int max_outp
 int decompress_chunk(const char* input, int input_size, char* output, int max_output_size, int use_cuda)
 {
     LZ4F_dctx* dctx;
-    size_t in_pos = 0, out_pos = 0, src_size, dst_size, hint = 1;
+    size_t in_pos = 0, out_pos = 0, src_size, dst_size, hint;
     if (LZ4F_isError(LZ4F_createDecompressionContext(&dctx, LZ4F_VERSION))) return -1;
     do
     {
