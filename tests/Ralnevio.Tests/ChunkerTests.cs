@@ -102,6 +102,38 @@ namespace Ralnevio.Tests
         }
 
         [Fact]
+        public void ExtractFileRefusesAnEntryOutsideTheOutputFolder()
+        {
+            string root = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(root, "a.txt"), "text");
+            string archive = Path.Combine(root, "up.zpr");
+            Chunker.CompressFiles(new List<string> { Path.Combine(root, "a.txt") }, new List<FileEntry> { new FileEntry { RelativePath = "../a.txt", Size = 4 } }, archive, 1, 1, msg => { });
+
+            Assert.Throws<IOException>(() => Chunker.ExtractFile(archive, Path.Combine(root, "out", "in"), null, msg => { }));
+            Assert.False(File.Exists(Path.Combine(root, "out", "a.txt")));
+        }
+
+        [Theory]
+        [InlineData(1, 22)] // legacy: the first byte of the chunk's LZ4 frame
+        [InlineData(2, 24)] // ZOIPX: the first byte of the chunk's zstd frame, after its one-block map
+        public void ExtractFileFailsOnADamagedOrCutArchive(int pipeline, int offset)
+        {
+            string root = Directory.CreateTempSubdirectory().FullName;
+            var random = new byte[1000];
+            new Random(3).NextBytes(random);
+            File.WriteAllBytes(Path.Combine(root, "a.bin"), random);
+            string archive = Path.Combine(root, "a.zpr");
+            Chunker.CompressFile(Path.Combine(root, "a.bin"), archive, pipeline, 1, msg => { });
+            byte[] bytes = File.ReadAllBytes(archive);
+            File.WriteAllBytes(archive, bytes[..^10]);
+
+            Assert.Throws<EndOfStreamException>(() => Chunker.ExtractFile(archive, Path.Combine(root, "out"), null, msg => { }));
+            bytes[offset] ^= 0xFF;
+            File.WriteAllBytes(archive, bytes);
+            Assert.Throws<InvalidDataException>(() => Chunker.ExtractFile(archive, Path.Combine(root, "out"), null, msg => { }));
+        }
+
+        [Fact]
         public void DetectReadsRamAndCores()
         {
             Assert.True(CpuIntrinsics.Profile.TotalRamBytes > 0);

@@ -94,7 +94,7 @@ namespace Ralnevio
                                 compressedSize = NativeEngine.zoipx_compress(readBufferPtr, dedupResult.UniqueDataLength, outBufferPtr, outBufSize, useCuda, level);
                             }
                             
-                            if (compressedSize < 0) { Console.WriteLine("\n[-] Compression error."); break; }
+                            if (compressedSize < 0) { Console.WriteLine("\n[-] Compression error."); writer.Close(); File.Delete(outputPath); throw new IOException("Compression error."); }
 
                             writer.Write(bytesRead); 
                             writer.Write(dedupResult.NumBlocks);
@@ -110,7 +110,7 @@ namespace Ralnevio
                         {
                             // Legacy Pipeline
                             compressedSize = NativeEngine.compress_chunk(readBufferPtr, bytesRead, outBufferPtr, outBufSize, useCuda);
-                            if (compressedSize < 0) { Log("[-] Compression error."); break; }
+                            if (compressedSize < 0) { Log("[-] Compression error."); writer.Close(); File.Delete(outputPath); throw new IOException("Compression error."); }
 
                             totalCompressed += compressedSize;
                             writer.Write(bytesRead);
@@ -190,7 +190,7 @@ namespace Ralnevio
                             for(int i=0; i<blockMapCount; i++) blockMap[i] = reader.ReadInt16();
                         }
                         
-                        if (compressedSize > 0) reader.Read(inBuffer, 0, compressedSize);
+                        if (compressedSize > 0) fsIn.ReadExactly(inBuffer, 0, compressedSize);
 
                         int useCuda = NativeEngine.CudaAvailable ? 1 : 0;
                         int uniqueDecompressedSize = 0;
@@ -202,7 +202,7 @@ namespace Ralnevio
                             {
                                 int outCapacity = uniqueBlocksCount * 65536;
                                 uniqueDecompressedSize = NativeEngine.zoipx_decompress(inBufferPtr, compressedSize, outBufferPtr, outCapacity, useCuda, level);
-                                if (uniqueDecompressedSize < 0) { Console.WriteLine("\n[-] Extraction error in ZOIPX decompress."); break; }
+                                if (uniqueDecompressedSize < 0) { Console.WriteLine("\n[-] Extraction error in ZOIPX decompress."); throw new InvalidDataException("Extraction error in ZOIPX decompress."); }
                             }
                             
                             byte[] tempOutBuffer = new byte[chunkOriginalSize];
@@ -216,7 +216,7 @@ namespace Ralnevio
                         {
                             // Legacy
                             uniqueDecompressedSize = NativeEngine.decompress_chunk(inBufferPtr, compressedSize, outBufferPtr, chunkOriginalSize, useCuda);
-                            if (uniqueDecompressedSize < 0) { Log("[-] Extraction error."); break; }
+                            if (uniqueDecompressedSize < 0) { Log("[-] Extraction error."); throw new InvalidDataException("Extraction error."); }
                             extractor.WriteDecompressedData(outBuffer, 0, uniqueDecompressedSize);
                         }
 

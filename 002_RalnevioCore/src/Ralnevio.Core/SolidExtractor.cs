@@ -127,7 +127,7 @@ namespace Ralnevio
                 }
                 else if (entry.Size > 0)
                 {
-                    string fullPath = Path.Combine(_outputDir, entry.RelativePath);
+                    string fullPath = GetOutputPath(entry.RelativePath);
                     string dir = Path.GetDirectoryName(fullPath);
                     if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                     _currentFileStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None);
@@ -135,7 +135,7 @@ namespace Ralnevio
                 else
                 {
                     // Empty file or directory entry
-                    string fullPath = Path.Combine(_outputDir, entry.RelativePath);
+                    string fullPath = GetOutputPath(entry.RelativePath);
                     if (!fullPath.EndsWith("/") && !fullPath.EndsWith("\\"))
                     {
                         string dir = Path.GetDirectoryName(fullPath);
@@ -155,6 +155,15 @@ namespace Ralnevio
             {
                 IsExtractionComplete = true;
             }
+        }
+
+        // Keeps an entry's path inside the output folder
+        private string GetOutputPath(string relativePath)
+        {
+            string root = Path.GetFullPath(_outputDir + Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
+            if (!fullPath.StartsWith(root, StringComparison.Ordinal)) throw new IOException($"Entry '{relativePath}' lies outside the output folder.");
+            return fullPath;
         }
 
         public void Finish()
