@@ -10,15 +10,13 @@ namespace Ralnevio
     {
         private static int CalculateOptimalChunkSize()
         {
-            long tr = CpuIntrinsics.Profile.TotalRamBytes;
-            long gb = tr / (1024L * 1024 * 1024);
-            int defaultMb = 8 * 1024 * 1024; // 8 MB
-            if (gb >= 32) defaultMb = 128 * 1024 * 1024; // 128 MB
-            else if (gb >= 8) defaultMb = 32 * 1024 * 1024; // 32 MB
+            long gb = CpuIntrinsics.Profile.TotalRamBytes / (1024L * 1024 * 1024);
+            int chunkSize = 8 * 1024 * 1024; // 8 MB
+            if (gb >= 32) chunkSize = 128 * 1024 * 1024; // 128 MB
+            else if (gb >= 8) chunkSize = 32 * 1024 * 1024; // 32 MB
             
-            int BLOCK_SIZE = 65536; // 64 KB blocks
-            defaultMb = (defaultMb / BLOCK_SIZE) * BLOCK_SIZE; // Align to blocks
-            return defaultMb;
+            chunkSize = (chunkSize / DedupHelper.BLOCK_SIZE) * DedupHelper.BLOCK_SIZE; // Align to blocks
+            return chunkSize;
         }
         public static void CompressFile(string inputPath, string outputPath, int pipeline = 1, int level = 0, Action<string> onProgress = null)
         {
@@ -200,7 +198,7 @@ namespace Ralnevio
                             // ZOIPX
                             if (compressedSize > 0)
                             {
-                                int outCapacity = uniqueBlocksCount * 65536;
+                                int outCapacity = uniqueBlocksCount * DedupHelper.BLOCK_SIZE;
                                 uniqueDecompressedSize = NativeEngine.zoipx_decompress(inBufferPtr, compressedSize, outBufferPtr, outCapacity, useCuda, level);
                                 if (uniqueDecompressedSize < 0) { Console.WriteLine("\n[-] Extraction error in ZOIPX decompress."); throw new InvalidDataException("Extraction error in ZOIPX decompress."); }
                             }
@@ -292,7 +290,7 @@ namespace Ralnevio
                         {
                             if (compressedSize > 0)
                             {
-                                int outCapacity = uniqueBlocksCount * 65536;
+                                int outCapacity = uniqueBlocksCount * DedupHelper.BLOCK_SIZE;
                                 uniqueDecompressedSize = NativeEngine.zoipx_decompress(inBufferPtr, compressedSize, outBufferPtr, outCapacity, useCuda, level);
                             }
                             
