@@ -21,18 +21,18 @@ namespace Ralnevio
 
             try
             {
-                // 1. Enhanced CPU Feature Detection
+                // CPU feature detection
                 var flags = new List<string>();
                 if (Avx512F.IsSupported) flags.Add("AVX-512");
                 if (Avx2.IsSupported) flags.Add("AVX2");
                 if (Bmi2.IsSupported) flags.Add("BMI2");
                 if (Sse42.IsSupported) flags.Add("SSE4.2");
-                if (System.Runtime.Intrinsics.Arm.AdvSimd.IsSupported) flags.Add("NEON");
+                if (AdvSimd.IsSupported) flags.Add("NEON");
                 
                 Profile.CpuFlags = string.Join(", ", flags);
                 if (string.IsNullOrEmpty(Profile.CpuFlags)) Profile.CpuFlags = "Standard";
 
-                // 2. WMI Queries for RAM and GPU
+                // WMI queries for RAM and GPU
                 
                 // RAM (Win32_OperatingSystem)
                 using (var searcher = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
